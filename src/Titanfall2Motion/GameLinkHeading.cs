@@ -70,11 +70,12 @@ namespace Titanfall2Motion
                 {
                     return;
                 }
-                int n = -1;
+                Profile_Component yaw = null;
                 foreach (var row in Rows ?? Array.Empty<Profile_Component>())
                 {
-                    if (string.Equals(row.Output, "yaw", StringComparison.OrdinalIgnoreCase)) { n = row.Input; break; }
+                    if (string.Equals(row.Output, "yaw", StringComparison.OrdinalIgnoreCase)) { yaw = row; break; }
                 }
+                int n = yaw?.Input ?? -1;
                 if (n < 0 || n >= held.Length)
                 {
                     return;
@@ -91,9 +92,15 @@ namespace Titanfall2Motion
                     {
                         return;
                     }
+                    // The chair turns by what the row makes of the input's turns; a part turn would move it.
                     float turns = (float)HullHeading.NearestTurn(v);
+                    float chairTurns = turns * yaw.Multiplier * (yaw.Inverted ? -1f : 1f);
+                    if (Math.Abs(chairTurns - HullHeading.NearestTurn(chairTurns)) > SettleDeg)
+                    {
+                        return;
+                    }
                     held[n] -= turns;
-                    chairYaw.SetValue(host, ChairYaw - turns);
+                    chairYaw.SetValue(host, ChairYaw - chairTurns);
                 }
             }
             catch { /* GameLink torn down */ }
