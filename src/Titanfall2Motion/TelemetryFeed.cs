@@ -73,7 +73,7 @@ namespace Titanfall2Motion
         public uint Level;
         /// <summary>1 while a level is loaded.</summary>
         public uint LevelLoaded;
-        public uint Reserved;
+        public uint Reserved;         // keeps the frame that follows 8-byte aligned
 
         public static readonly int Bytes = Unsafe.SizeOf<FeedHeader>();
         public static readonly int FrameBytes = Unsafe.SizeOf<TelemetryFrame>();
