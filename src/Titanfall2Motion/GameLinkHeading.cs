@@ -50,6 +50,16 @@ namespace Titanfall2Motion
         /// <summary>GameLink wraps the yaw target to ±180 rather than taking unwrapped degrees.</summary>
         public bool Wrapped => (bool)wrapped.GetValue(host);
 
+        /// <summary>The active profile's row that drives the chair's yaw, null when there is none.</summary>
+        public Profile_Component YawRow()
+        {
+            foreach (var row in Rows ?? Array.Empty<Profile_Component>())
+            {
+                if (string.Equals(row.Output, "yaw", StringComparison.OrdinalIgnoreCase)) return row;
+            }
+            return null;
+        }
+
         /// <summary>The chair's yaw is at the yaw the held input asks for.</summary>
         public bool ChairAt(float held)
         {
@@ -70,11 +80,7 @@ namespace Titanfall2Motion
                 {
                     return;
                 }
-                Profile_Component yaw = null;
-                foreach (var row in Rows ?? Array.Empty<Profile_Component>())
-                {
-                    if (string.Equals(row.Output, "yaw", StringComparison.OrdinalIgnoreCase)) { yaw = row; break; }
-                }
+                var yaw = YawRow();
                 int n = yaw?.Input ?? -1;
                 if (n < 0 || n >= held.Length)
                 {
@@ -115,7 +121,6 @@ namespace Titanfall2Motion
         readonly GameLinkYaw link;
         readonly int input;
         float limit;
-        bool settled = true;
         bool haveWritten;
         double written;
         double rateNow;
@@ -132,7 +137,7 @@ namespace Titanfall2Motion
         public string RowProblem { get; private set; }
         public float? LastInput { get; private set; }
         public bool Tracking { get; private set; }
-        public bool Settled => settled;
+        public bool Settled { get; private set; } = true;
         /// <summary>Most the written heading's rate may change each second, deg/s²; 0 = off.</summary>
         public float EaseDps2 { get; set; }
 
@@ -157,30 +162,25 @@ namespace Titanfall2Motion
                 {
                     Mode = HeadingMode.Off;
                     LastInput = null;
-                    settled = true;
+                    Settled = true;
                     return;
                 }
                 limit = link.YawSpeedLimit;
-                RowProblem = RowCheck(link.Rows);
+                RowProblem = RowCheck(link.YawRow());
                 LastInput = link.Input(input);
-                settled = LastInput is not float held || link.ChairAt(held);
+                Settled = LastInput is not float held || link.ChairAt(held);
                 Mode = link.Wrapped ? HeadingMode.Wrapped : HeadingMode.Continuous;
             }
             catch
             {
                 Mode = HeadingMode.Off;
                 LastInput = null;
-                settled = true;
+                Settled = true;
             }
         }
 
-        string RowCheck(IList<Profile_Component> rows)
+        string RowCheck(Profile_Component row)
         {
-            Profile_Component row = null;
-            foreach (var r in rows ?? Array.Empty<Profile_Component>())
-            {
-                if (string.Equals(r.Output, "yaw", StringComparison.OrdinalIgnoreCase)) { row = r; break; }
-            }
             string N(float v) => v.ToString(CultureInfo.InvariantCulture);
             if (row == null) return "no yaw row";
             if (row.Input != input) return "yaw row reads input " + row.Input;
