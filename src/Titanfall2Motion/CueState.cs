@@ -204,9 +204,10 @@ namespace Titanfall2Motion
             // Look: the view's pitch is positive looking down; looking up tilts back.
             LookP = (float)Math.Clamp(-HullHeading.Wrap180(f.EyeAngles.X) * c.LookPitchDegPerDeg, -c.LookPitchMaxDeg, c.LookPitchMaxDeg);
 
-            // Crouch: toward CrouchPitchDeg while crouched, back to 0 when not, over CrouchMs.
+            // Crouch: toward CrouchPitchDeg while crouched, back to 0 when not, over CrouchMs; at once
+            // from beyond a dial lowered live.
             float crouchTo = crouched ? c.CrouchPitchDeg : 0f;
-            float crouchStep = c.CrouchMs > 0 ? (float)(Math.Abs(c.CrouchPitchDeg) * dt * 1000 / c.CrouchMs) : float.PositiveInfinity;
+            float crouchStep = c.CrouchMs > 0 && Math.Abs(CrouchP) <= Math.Abs(c.CrouchPitchDeg) ? (float)(Math.Abs(c.CrouchPitchDeg) * dt * 1000 / c.CrouchMs) : float.PositiveInfinity;
             CrouchP = Math.Clamp(crouchTo, CrouchP - crouchStep, CrouchP + crouchStep);
 
             Drop(ground, -v.Z, dt, c);

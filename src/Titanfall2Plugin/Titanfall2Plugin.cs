@@ -327,7 +327,7 @@ namespace Titanfall2Plugin
         }
 
         // End of life while still running: bring the heading home, bounded by at least 15 s, or by the
-        // time a half turn takes at the current rate plus one second.
+        // time a half turn takes at the park's rate plus one second.
         private void EaseHome(RunFlag flag, ts.TitanMotion engine, float[] dest, ts.ReadClock clock, int hz)
         {
             try
@@ -337,7 +337,7 @@ namespace Titanfall2Plugin
                 // it parks.
                 engine.HeadingCompensated = false;
                 engine.RequestHeadingHome();
-                float rate = engine.HeadingRateNow; // deg per second
+                float rate = Math.Min(engine.CurrentDials.HeadingRate, engine.HeadingHomeCeiling); // deg per second
                 int maxTicks = rate >= 2f
                     ? (int)Math.Max(hz * 15.0, Math.Ceiling((180.0 / rate + 1.0) * hz))
                     : hz * 15;

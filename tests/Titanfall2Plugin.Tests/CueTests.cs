@@ -160,6 +160,8 @@ namespace Titanfall2Plugin.Tests
             var crouch = Feed(cs, c, 0.1, 0.4, t => At(t, flags: 0x1F), x => x.CrouchP);
             Assert.InRange(crouch[15], 1.4f, 1.61f);
             Assert.Equal(3f, crouch[35]);
+            c.CrouchPitchDeg = 0;                                                           // tuned off while crouched
+            Assert.Equal(0f, Feed(cs, c, 0.5, 0.4, t => At(t, flags: 0x1F), x => x.CrouchP).Last());
         }
 
         [Fact]

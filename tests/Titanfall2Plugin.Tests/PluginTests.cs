@@ -134,10 +134,12 @@ namespace Titanfall2Plugin.Tests
         {
             TearingHost link = null;
             using var rig = new Rig(controller: h => link = new TearingHost(h));
-            rig.Turn(0, 90, 180, 400);
-            rig.Run(1);
+            rig.Turn(0, 170, 180, 400);
+            rig.Run(1.2);
+            rig.Host.YawSpeedLimit = 24;                                  // parks at 24 x 0.45 deg/s: 16 s
+            rig.Run(0.1);
             link.Tear = true;
-            rig.Run(2);
+            rig.Run(17.5);
             Assert.InRange(rig.Host.InputValues[2], -0.5f, 0.5f);
             Assert.Equal(0f, rig.Host.InputValues[6]);
         }
