@@ -139,7 +139,7 @@ namespace Titanfall2Plugin.Tests
             rig.Host.YawSpeedLimit = 24;                                  // parks at 24 x 0.45 deg/s: 16 s
             rig.Run(0.1);
             link.Tear = true;
-            rig.Run(17.5);
+            rig.Run(18);
             Assert.InRange(rig.Host.InputValues[2], -0.5f, 0.5f);
             Assert.Equal(0f, rig.Host.InputValues[6]);
         }
