@@ -57,7 +57,7 @@ namespace Titanfall2Plugin
             this.controller = controller;
             this.dispatcher = dispatcher;
             gameLink = new ts.GameLinkYaw(controller);
-            heading  = new ts.GameLinkHeading(gameLink, 2);
+            heading  = new ts.GameLinkHeading(gameLink, YawInput);
             gameLink.KeepInRange(float.NaN, true);
             StartKeepalive();
         }
@@ -126,10 +126,10 @@ namespace Titanfall2Plugin
                 }
                 // Local copies, so a later SetReferences cannot swap these out from under the loop
                 // mid-run.
-                var dispatcher = controller;
+                var manager = controller;
                 var link = gameLink;
                 var routed = heading;
-                if (dispatcher == null || link == null) return;
+                if (manager == null || link == null) return;
 
                 var values = new float[InputCount];
                 // Starts from the last state the reader wrote; the lock pairs with the copy in
@@ -155,7 +155,7 @@ namespace Titanfall2Plugin
                     if (float.IsNaN(parked)) parked = routed != null ? routed.RestInput() : 0f;
                     for (int n = 0; n < InputCount; n++)
                     {
-                        if (n == YawInput) { dispatcher.SetInput(n, parked); continue; }
+                        if (n == YawInput) { manager.SetInput(n, parked); continue; }
                         float target = values[n];
                         // NaN or infinity left over from the reader would otherwise stay stuck on
                         // the input forever.
@@ -164,7 +164,7 @@ namespace Titanfall2Plugin
                         // zero inside ±1.5; a value of 10 reads 8.5, 7, ... then 0 after seven
                         // ticks.
                         values[n] = target > 1.5f ? target - 1.5f : (target < -1.5f ? target + 1.5f : 0f);
-                        dispatcher.SetInput(n, values[n]);
+                        manager.SetInput(n, values[n]);
                     }
                     Thread.Sleep(50);
                 }
@@ -299,8 +299,7 @@ namespace Titanfall2Plugin
                         // At rest with no readable game: poll more slowly, then rebase the clock.
                         if (motion.AtRest && (routed?.Settled ?? true))
                         {
-                            var obsNow = obs;
-                            if (obsNow.Status == ts.FeedStatus.NoMapping || obsNow.Status == ts.FeedStatus.WrongAbi)
+                            if (obs.Status == ts.FeedStatus.NoMapping || obs.Status == ts.FeedStatus.WrongAbi)
                             {
                                 // Up to 250 ms in 50 ms steps, cut short when the flag drops.
                                 for (int slept = 0; slept < 250 && flag.On; slept += 50) Thread.Sleep(50);
