@@ -402,7 +402,7 @@ namespace Titanfall2Motion
                 // The lead is how far the headset moved over the last StickLeadMs, times the sign,
                 // clamped to ±StickLeadMaxDeg.
                 double past = VrAt(f.QpcAtPublish > leadQ ? f.QpcAtPublish - leadQ : 0);
-                raw = Math.Clamp(sign * (vrUnwrapped - past), -d.StickLeadMaxDeg, (double)d.StickLeadMaxDeg);
+                raw = Math.Clamp(sign * (vrUnwrapped - past), -d.StickLeadMaxDeg, d.StickLeadMaxDeg);
                 if (Math.Abs(raw) < RawEpsDeg)
                 {
                     raw = 0;

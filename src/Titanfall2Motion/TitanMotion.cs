@@ -192,9 +192,9 @@ namespace Titanfall2Motion
 
         void Rates()
         {
-            rate[0] = d.PitchRate;
-            rate[1] = d.RollRate;
-            rate[2] = HeadingRateNow;
+            rate[PitchSlot] = d.PitchRate;
+            rate[RollSlot] = d.RollRate;
+            rate[HeadingSlot] = HeadingRateNow;
             rate[3] = rate[4] = rate[5] = d.CueRate;
             rate[6] = rate[16] = rate[17] = rate[18] = d.SpeedSlew;
             rate[7] = rate[9] = rate[11] = rate[13] = rate[14] = d.PitchRate;
@@ -474,13 +474,13 @@ namespace Titanfall2Motion
         void AssembleCues(CueDials c)
         {
             float Cap(double v, float lo, float hi) =>
-                (float)Math.Clamp(double.IsFinite(v) ? v : 0, (double)lo, (double)hi);
+                (float)Math.Clamp(double.IsFinite(v) ? v : 0, lo, hi);
 
             double pitch = cs.LeanP + cs.StrideP + cs.DashP + cs.LandP + cs.HitP + cs.LookP + cs.CrouchP + cs.DropP;
             double roll = cs.LeanR + cs.StrideR + cs.DashR + cs.HitR + cs.DropR;
-            cue[0] = Cap(pitch, -d.PitchCapFwd, d.PitchCapBack);
-            cue[1] = Cap(roll, -RollCapLeftNow, RollCapRightNow);
-            cue[2] = 0f;
+            cue[PitchSlot] = Cap(pitch, -d.PitchCapFwd, d.PitchCapBack);
+            cue[RollSlot] = Cap(roll, -RollCapLeftNow, RollCapRightNow);
+            cue[HeadingSlot] = 0f;
             cue[3] = Cap(cs.SurgeG, -3f, 3f);
             cue[4] = Cap(cs.SwayG, -3f, 3f);
             cue[5] = Cap(cs.HeaveG, -3f, 3f);
